@@ -17,6 +17,14 @@ using System.Net;
 namespace dorvaFen.AdapterManagement.Service.Plugins {
     public class SelfUpdatePlugin : BasePlugin {
 
+        public override OperationResponse Prepare() {
+            return OperationResponse.Success;
+        }
+
+        public override OperationResponse RollbackCleanup() {
+            return OperationResponse.Success;
+        }
+
         public override OperationResponse DoWork(List<object> argList) {
             IUpdateService proxy = null;
             try {

@@ -25,6 +25,16 @@ namespace dorvaFen.AdapterManagement.Service.Plugins
     {
         private const string DORVAFEN_FILE_INSTUTIL = "InstallUtil.exe";
 
+        public override OperationResponse Prepare()
+        {
+            return OperationResponse.Success;
+        }
+
+        public override OperationResponse RollbackCleanup()
+        {
+            return OperationResponse.Success;
+        }
+
         public override OperationResponse DoWork(List<object> argList)
         {
             IUpdateService upClient = null;
