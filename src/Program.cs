@@ -4,8 +4,8 @@ using System.ServiceProcess;
 namespace dorvaFen.AdapterManagement.Service
 {
     /// <summary>
-    /// Entry point for the service process; the debug menu below is never called from Main, so it
-    /// only runs if wired in by hand.
+    /// Entry point for the service process; started with /debug it shows the debug menu below
+    /// instead of running as a service.
     /// </summary>
     static class Program
     {
@@ -14,6 +14,14 @@ namespace dorvaFen.AdapterManagement.Service
         /// </summary>
         static void Main(string[] args)
         {   
+            if (args.Length > 0 && args[0] == "/debug")
+            {
+                ShowDebugMenu();
+                // keeps the process alive, for a poll loop started from the menu
+                Console.ReadLine();
+                return;
+            }
+
             // Blocks until the service control manager stops the service; run outside the SCM this
             // call does not host the service.
             ServiceBase.Run(new UpdateService());
