@@ -22,16 +22,21 @@ namespace dorvaFen.AdapterManagement.Service.Tests
 
         public UpdateServerFixture()
         {
+            Site = EnsureSiteCertificate();
+            _host = StubUpdateService.Start(ManagementConfigLoader.ServiceUrl, "updates", _received);
+        }
+
+        public static X509Certificate2 EnsureSiteCertificate()
+        {
             var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadWrite);
             if (store.Certificates.Count == 0)
             {
                 store.Add(new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "site.cer")));
             }
-            Site = store.Certificates[0];
+            var site = store.Certificates[0];
             store.Close();
-
-            _host = StubUpdateService.Start(ManagementConfigLoader.ServiceUrl, "updates", _received);
+            return site;
         }
 
         /// <summary>
@@ -111,6 +116,7 @@ namespace dorvaFen.AdapterManagement.Service.Tests
         [Fact]
         public void RunFinishesWhenTheUploadFailsOnBothBindings()
         {
+            UpdateServerFixture.EnsureSiteCertificate();
             using (var log = new LogCapture())
             {
                 new UpdateService().DebugPlugin(new AdapterDownloaderPlugin());
