@@ -100,7 +100,6 @@ namespace dorvaFen.AdapterManagement.Service.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(launcher));
             File.WriteAllText(launcher, "msiexec.exe /i \"update.msi\" /qn\r\n");
 
-            new UpdateService();
             new SelfUpdatePlugin().CheckAndReportUpdate();
 
             Assert.Equal(new[] { "LogUpdateAttempt " + _server.Identity + " Manager FatalError" }, _server.TakeLines());
