@@ -226,7 +226,7 @@ namespace dorvaFen.AdapterManagement.Service.Plugins {
             var b = new StringBuilder();
             b.AppendLine(String.Format("rem {0}", (newVersion ?? String.Empty).Replace("\r", " ").Replace("\n", " ")));
             if (!String.IsNullOrEmpty(productId)) {
-                b.AppendLine("msiexec.exe /uninstall {" + productId + "} /qn");
+                b.AppendLine("msiexec.exe /uninstall " + productId + " /qn");
             }
 
             b.AppendLine(String.Format("msiexec.exe /i \"{0}\" /qn", msiFile.Replace("%", "%%")));
