@@ -36,8 +36,8 @@ namespace dorvaFen.AdapterManagement.Service.Utility
         }
 
         /// <summary>
-        /// Folder of the service executable; for an image path with arguments the arguments stay in
-        /// the string before this split.
+        /// Folder of the service executable; for an unquoted image path with arguments the arguments
+        /// stay in the string before this split.
         /// </summary>
         public string ImageDirectory
         {
@@ -109,6 +109,7 @@ namespace dorvaFen.AdapterManagement.Service.Utility
                 // Remote access needs the Remote Registry service on the target machine.
                 RegistryKey remoteRegistry = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, this.MachineName);
                 serviceKey = remoteRegistry.OpenSubKey(keyName);
+                remoteRegistry.Close();
             }
             else
                 serviceKey = localRegistry.OpenSubKey(keyName);
@@ -117,8 +118,10 @@ namespace dorvaFen.AdapterManagement.Service.Utility
             string imagePath = serviceKey.GetValue("ImagePath").ToString();
             serviceKey.Close();
 
-            // Remove any quotes and trim the path
-            imagePath = imagePath.Trim().Replace("\"", string.Empty);
+            // A quoted path ends at its closing quote, so arguments after it are dropped; otherwise
+            // any quotes are removed
+            imagePath = imagePath.Trim();
+            imagePath = imagePath.StartsWith("\"") ? imagePath.Split('"')[1] : imagePath.Replace("\"", string.Empty);
             
             // Values such as %SystemRoot%\system32\svchost.exe are stored unexpanded and need
             // expanding here.
@@ -140,6 +143,7 @@ namespace dorvaFen.AdapterManagement.Service.Utility
 
             string systemRoot = contentKey.GetValue("SystemRoot").ToString();
             contentKey.Close();
+            remoteRegistry.Close();
             path = path.Replace("%SystemRoot%", systemRoot);
 
             return path;
