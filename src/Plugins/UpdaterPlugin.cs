@@ -254,7 +254,8 @@ namespace dorvaFen.AdapterManagement.Service.Plugins
                         TraceBucket.Add(TraceMessage.CreateInfo("adapter service started"));
                         TraceBucket.Add(TraceMessage.CreateInfo("attempting to start SF service"));
 
-                        if (!ServiceHelper.ControlService("Dorvafen Standard Adapter Store & Forward Service", false))
+                        if (!ServiceHelper.ControlService("Dorvafen Standard Adapter Store & Forward Service", false)
+                            && !ServiceHelper.ControlService("Dorvafen Standard Adapter Store and Forward Service", false))
                         {
                             throw new Exception("could not start store and forward service");
                         }
@@ -324,11 +325,14 @@ namespace dorvaFen.AdapterManagement.Service.Plugins
                         UseShellExecute = false
                     });
 
-            p.WaitForExit(60000);
-
-            if (isUninstall && p.ExitCode != 0)
+            using (p)
             {
-                throw new Exception("error calling installutil.exe");
+                p.WaitForExit(60000);
+
+                if (isUninstall && p.ExitCode != 0)
+                {
+                    throw new Exception("error calling installutil.exe");
+                }
             }
         }
 
@@ -347,7 +351,7 @@ namespace dorvaFen.AdapterManagement.Service.Plugins
                     new DirectoryInfo(backPath).Empty(true);
                 }
 
-                DirectoryCopy(sourcePath, backPath, false);
+                DirectoryCopy(sourcePath, backPath, true);
             }
             catch (Exception e)
             {
