@@ -28,8 +28,8 @@ namespace dorvaFen.AdapterManagement.Service.Plugins
         /// </summary>
         protected CertificateStore CertStore;
         /// <summary>
-        /// Replaced by every GetServiceChannel call, so only the latest factory is closed by
-        /// ResetFactory.
+        /// Replaced by every GetServiceChannel call, which aborts the one before; ResetFactory
+        /// closes the latest.
         /// </summary>
         private ChannelFactory<IUpdateService> _updateFactory;
         private readonly string _preferredBinding;
@@ -119,7 +119,7 @@ namespace dorvaFen.AdapterManagement.Service.Plugins
         /// </summary>
         private IUpdateService GetServiceChannel(string bindingName)
         {
-            _updateFactory = null;
+            _updateFactory?.Abort();
             // Each call builds a new factory with the client certificate, so one channel per
             // request.
             _updateFactory = CommsFactory.CreateFactory<IUpdateService>(bindingName, CertStore.GetDefaultEntityCertificate());
