@@ -156,7 +156,8 @@ namespace dorvaFen.AdapterManagement.Service
                 }
             }
 
-            timer.Enabled = true;
+            // not after OnStop, which has let go of this timer
+            timer.Enabled = timer == _polltimer;
         }
 
         private void PtOnSummarySent(object sender, EventArgs e)
