@@ -34,13 +34,13 @@ namespace dorvaFen.AdapterManagement.Service.Plugins {
                     return OperationResponse.Failure;
                 }
 
-                var fvi = GetAssemblyVersion(imagePath);
-                if (fvi == null) {
+                var currentVersion = GetAssemblyVersion(imagePath);
+                if (currentVersion == null) {
                     TraceBucket.Add(TraceMessage.CreateWarning(String.Format("Aborting Downloader service exe found {0} but version is null", imagePath)));
                     return OperationResponse.Failure;
                 }
 
-                TraceBucket.Add(TraceMessage.CreateInfo("Current version is " + fvi));
+                TraceBucket.Add(TraceMessage.CreateInfo("Current version is " + currentVersion));
                 TraceBucket.Add(TraceMessage.CreateInfo("Site thumbprint is " + CertStore.GetDefaultEntityCertificate().Thumbprint));
 
                 UpdateInfo updateInfo = null;
@@ -48,7 +48,7 @@ namespace dorvaFen.AdapterManagement.Service.Plugins {
                 {
                     proxy = GetServiceChannel();
                     updateInfo = proxy.UpdateAvailable(CertStore.GetDefaultEntityCertificate().Thumbprint,
-                                                       CertStore.GetDefaultEntity(), fvi.ToString(),
+                                                       CertStore.GetDefaultEntity(), currentVersion.ToString(),
                                                        GetDownloadType());
                 }
                 catch (System.ServiceModel.EndpointNotFoundException)
@@ -56,7 +56,7 @@ namespace dorvaFen.AdapterManagement.Service.Plugins {
                     // try noproxy
                     proxy = GetServiceChannelNoProxy();
                     updateInfo = proxy.UpdateAvailable(CertStore.GetDefaultEntityCertificate().Thumbprint,
-                                                       CertStore.GetDefaultEntity(), fvi.ToString(),
+                                                       CertStore.GetDefaultEntity(), currentVersion.ToString(),
                                                        GetDownloadType());
                 }
 

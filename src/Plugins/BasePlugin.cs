@@ -345,9 +345,9 @@ namespace dorvaFen.AdapterManagement.Service.Plugins
         {
             LogHelper.WriteInfo("UpdaterPlugin.DoWork stopping store and forward");
             // Both display-name spellings are tried; stopping either one is enough to go on.
-            var stopSfSS = ServiceHelper.ControlService("Dorvafen Standard Adapter Store and Forward Service", true);
-            var stopSfS = ServiceHelper.ControlService("Dorvafen Standard Adapter Store & Forward Service", true);
-            if(!(stopSfSS | stopSfS))
+            var stopSfAnd = ServiceHelper.ControlService("Dorvafen Standard Adapter Store and Forward Service", true);
+            var stopSfAmpersand = ServiceHelper.ControlService("Dorvafen Standard Adapter Store & Forward Service", true);
+            if(!(stopSfAnd | stopSfAmpersand))
             {
                 throw new Exception("could not stop store and forward service");
             }

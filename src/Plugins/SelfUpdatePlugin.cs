@@ -28,14 +28,14 @@ namespace dorvaFen.AdapterManagement.Service.Plugins {
         public override OperationResponse DoWork(List<object> argList) {
             IUpdateService proxy = null;
             try {
-                System.Version fvi = null;
+                System.Version currentVersion = null;
                 TraceBucket.Add(TraceMessage.CreateInfo(GetPluginId() + " DoWork started"));
 
-                var tfile = ServiceHelper.GetServiceImage("dorvaFen Management Service");
-                if (File.Exists(tfile)) {
-                    fvi = GetAssemblyVersion(tfile);
+                var serviceImage = ServiceHelper.GetServiceImage("dorvaFen Management Service");
+                if (File.Exists(serviceImage)) {
+                    currentVersion = GetAssemblyVersion(serviceImage);
                 }
-                if (fvi == null) {
+                if (currentVersion == null) {
                     EventLog.WriteEntry("dorvaFen Management Service",
                         "cannot get current version of management service", EventLogEntryType.Warning);
                     TraceBucket.Add(
@@ -50,7 +50,7 @@ namespace dorvaFen.AdapterManagement.Service.Plugins {
                     proxy = GetServiceChannel();
                     info = proxy.UpdateAvailable(cs.GetDefaultEntityCertificate().Thumbprint,
                         cs.GetDefaultEntity(),
-                        fvi.ToString(), AutoUpdateType.Manager);
+                        currentVersion.ToString(), AutoUpdateType.Manager);
 
                 }
                 catch (System.ServiceModel.EndpointNotFoundException)
@@ -59,7 +59,7 @@ namespace dorvaFen.AdapterManagement.Service.Plugins {
                     proxy = GetServiceChannelNoProxy();
                     info = proxy.UpdateAvailable(cs.GetDefaultEntityCertificate().Thumbprint,
                         cs.GetDefaultEntity(),
-                        fvi.ToString(), AutoUpdateType.Manager);
+                        currentVersion.ToString(), AutoUpdateType.Manager);
                 }
                 
 
@@ -67,11 +67,11 @@ namespace dorvaFen.AdapterManagement.Service.Plugins {
                 ResetFactory();
 
                 if (!info.HasUpdate) {
-                    TraceBucket.Add(TraceMessage.CreateInfo(String.Format("server returned no update with current version {0}. exiting", fvi)));
+                    TraceBucket.Add(TraceMessage.CreateInfo(String.Format("server returned no update with current version {0}. exiting", currentVersion)));
                     return OperationResponse.Success;
                 }
                 
-                TraceBucket.Add(TraceMessage.CreateInfo(String.Format("update available from {0} to {1}", fvi, info.Version)));
+                TraceBucket.Add(TraceMessage.CreateInfo(String.Format("update available from {0} to {1}", currentVersion, info.Version)));
 
                 if (!IsPlainFileName(info.Filename)) {
                     TraceBucket.Add(TraceMessage.CreateInfo(String.Format("update filename {0} is not a plain file name.  exiting.", info.Filename)));
@@ -108,13 +108,13 @@ namespace dorvaFen.AdapterManagement.Service.Plugins {
                     }
                     TraceBucket.Add(TraceMessage.CreateInfo(String.Format("File downloaded to {0} ", upgradeFile)));
                 }
-                var fileCheckum = GetFileMD5CheckSum(upgradeFile);
-                if (fileCheckum == info.Checksum) {
+                var fileChecksum = GetFileMD5CheckSum(upgradeFile);
+                if (fileChecksum == info.Checksum) {
                     TraceBucket.Add(TraceMessage.CreateInfo("Everything checks out.  preparing to launch..."));
                     return DoUpdateProcess(info.Filename, info.Version);
                     
                 }
-                TraceBucket.Add(TraceMessage.CreateInfo(String.Format("{0} haz incorrect checksum.  removing file.  expected {1} actual {2}",upgradeFile, info.Checksum,fileCheckum)));
+                TraceBucket.Add(TraceMessage.CreateInfo(String.Format("{0} haz incorrect checksum.  removing file.  expected {1} actual {2}",upgradeFile, info.Checksum,fileChecksum)));
                 if (File.Exists(upgradeFile)) File.Delete(upgradeFile);
                 return OperationResponse.FatalError;
 
@@ -161,13 +161,13 @@ namespace dorvaFen.AdapterManagement.Service.Plugins {
                     retval = OperationResponse.FatalError;
                 }
                 else {
-                    var tfile = ServiceHelper.GetServiceImage("dorvaFen Management Service");
-                    if (!File.Exists(tfile)) {
+                    var serviceImage = ServiceHelper.GetServiceImage("dorvaFen Management Service");
+                    if (!File.Exists(serviceImage)) {
                         retval = OperationResponse.FatalError;
                     }
                     else {
-                        var fvi = GetAssemblyVersion(tfile);
-                        retval = fvi == newVersion ? OperationResponse.Restart : OperationResponse.FatalError;
+                        var currentVersion = GetAssemblyVersion(serviceImage);
+                        retval = currentVersion == newVersion ? OperationResponse.Restart : OperationResponse.FatalError;
                     }
                 }
                 

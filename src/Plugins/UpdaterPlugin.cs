@@ -81,33 +81,33 @@ namespace dorvaFen.AdapterManagement.Service.Plugins
                 }
 
                 string updaterPath = GetUpdaterPath();
-                string file2Operate = Path.Combine(updaterPath, info.Filename);
+                string msiFile = Path.Combine(updaterPath, info.Filename);
 
-                if (!IsInsideFolder(updaterPath, file2Operate))
+                if (!IsInsideFolder(updaterPath, msiFile))
                 {
                     throw new Exception(string.Format("update file name {0} does not resolve inside the updater folder", info.Filename));
                 }
 
-                if (!File.Exists(file2Operate))
+                if (!File.Exists(msiFile))
                 {
-                    TraceBucket.Add(TraceMessage.CreateInfo(string.Format("{0} not on disk.  Wait for next downloader run.", file2Operate)));
+                    TraceBucket.Add(TraceMessage.CreateInfo(string.Format("{0} not on disk.  Wait for next downloader run.", msiFile)));
                     return OperationResponse.HandlerMissing;
                 }
 
-                if (GetFileMD5CheckSum(file2Operate) == info.Checksum)
+                if (GetFileMD5CheckSum(msiFile) == info.Checksum)
                 {
                     ReportAttempt(AutoUpdateType.MSI, OperationResponse.UpFoundAndAttempted);
-                    return DoUpdateProcess(file2Operate);
+                    return DoUpdateProcess(msiFile);
                 }
 
-                TraceBucket.Add(TraceMessage.CreateInfo(string.Format("{0} haz incorrect checksum.  removing file.", file2Operate)));
+                TraceBucket.Add(TraceMessage.CreateInfo(string.Format("{0} haz incorrect checksum.  removing file.", msiFile)));
 
-                if (File.Exists(file2Operate))
+                if (File.Exists(msiFile))
                 {
-                    File.Delete(file2Operate);
+                    File.Delete(msiFile);
                 }
 
-                TraceBucket.Add(TraceMessage.CreateInfo(string.Format("{0} removed.", file2Operate)));
+                TraceBucket.Add(TraceMessage.CreateInfo(string.Format("{0} removed.", msiFile)));
                 return OperationResponse.FoundButChecksumFailed;
             }
             catch (Exception e)
@@ -395,7 +395,7 @@ namespace dorvaFen.AdapterManagement.Service.Plugins
             }
         }
 
-        private void ExecuteFullRollback(string originalExeDir, string origianlExe)
+        private void ExecuteFullRollback(string originalExeDir, string originalExe)
         {
             TraceBucket.Add(TraceMessage.CreateInfo("Attempting to rollback from backup"));
 
@@ -416,7 +416,7 @@ namespace dorvaFen.AdapterManagement.Service.Plugins
                 DirectoryCopy(backPath, originalExeDir, true);
                 TraceBucket.Add(TraceMessage.CreateInfo("files restored from backup"));
 
-                DoInstallUtil(false, originalExeDir, origianlExe);
+                DoInstallUtil(false, originalExeDir, originalExe);
                 TraceBucket.Add(TraceMessage.CreateInfo("installutil executed"));
 
                 TraceBucket.Add(TraceMessage.CreateInfo("attempting to start adapter service"));
