@@ -191,7 +191,6 @@ namespace dorvaFen.AdapterManagement.Service
             // names starting with "Base" are excluded.
             return Assembly.GetExecutingAssembly().GetTypes()
                 .Where(t => t.BaseType == typeof(BasePlugin))
-                .ToList()
                 .Where(t => !t.Name.StartsWith("Base"))
                 .ToList();
         }

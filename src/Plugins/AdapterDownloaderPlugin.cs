@@ -51,7 +51,7 @@ namespace dorvaFen.AdapterManagement.Service.Plugins {
                                                        CertStore.GetDefaultEntity(), currentVersion.ToString(),
                                                        GetDownloadType());
                 }
-                catch (System.ServiceModel.EndpointNotFoundException)
+                catch (EndpointNotFoundException)
                 {
                     // try noproxy
                     proxy = GetServiceChannelNoProxy();
@@ -117,8 +117,7 @@ namespace dorvaFen.AdapterManagement.Service.Plugins {
                 }
                     
 
-                var serverFileHash = info.Checksum;
-                if (GetFileMD5CheckSum(filePath) != serverFileHash) {
+                if (GetFileMD5CheckSum(filePath) != info.Checksum) {
                     TraceBucket.Add(
                         TraceMessage.CreateInfo(String.Format("File download but checksum incorrect.")));
                     File.Delete(filePath);

@@ -126,8 +126,7 @@ namespace dorvaFen.AdapterManagement.Service.Plugins
             // The DNS identity must match the server certificate or WCF refuses the call.
             EndpointAddress endpointAddress = new EndpointAddress(new Uri(ManagementConfigLoader.ServiceUrl),
                                                             EndpointIdentity.CreateDnsIdentity(ManagementConfigLoader.DnsIdentity));
-            var channel = _updateFactory.CreateChannel(endpointAddress);
-            return channel;
+            return _updateFactory.CreateChannel(endpointAddress);
         }
 
         /// <summary>

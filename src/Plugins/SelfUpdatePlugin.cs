@@ -28,7 +28,7 @@ namespace dorvaFen.AdapterManagement.Service.Plugins {
         public override OperationResponse DoWork(List<object> argList) {
             IUpdateService proxy = null;
             try {
-                System.Version currentVersion = null;
+                Version currentVersion = null;
                 TraceBucket.Add(TraceMessage.CreateInfo(GetPluginId() + " DoWork started"));
 
                 var serviceImage = ServiceHelper.GetServiceImage("dorvaFen Management Service");
@@ -53,7 +53,7 @@ namespace dorvaFen.AdapterManagement.Service.Plugins {
                         currentVersion.ToString(), AutoUpdateType.Manager);
 
                 }
-                catch (System.ServiceModel.EndpointNotFoundException)
+                catch (EndpointNotFoundException)
                 {
                     // try noproxy
                     proxy = GetServiceChannelNoProxy();
@@ -146,7 +146,7 @@ namespace dorvaFen.AdapterManagement.Service.Plugins {
                     while ((line = reader.ReadLine()) != null) {
                         line = line.Replace("rem ", String.Empty).Trim();
                         try {
-                            newVersion = new System.Version(line);
+                            newVersion = new Version(line);
                         }
                         catch (Exception) {
                             continue;
@@ -182,7 +182,7 @@ namespace dorvaFen.AdapterManagement.Service.Plugins {
                             cs.GetDefaultEntity(),
                             AutoUpdateType.Manager, (int) retval);
                     }
-                    catch (System.ServiceModel.EndpointNotFoundException)
+                    catch (EndpointNotFoundException)
                     {
                         // try noproxy
                         proxy = GetServiceChannelNoProxy();
